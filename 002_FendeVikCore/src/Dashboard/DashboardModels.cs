@@ -1,5 +1,3 @@
-using FendeVik.Core.Config;
-
 namespace FendeVik.Core.Dashboard;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using FendeVik.Core.Queue;
-
 namespace FendeVik.Core.Dashboard;
 
 /// <summary>

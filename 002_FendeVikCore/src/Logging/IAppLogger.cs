@@ -11,12 +11,38 @@ public interface IAppLogger
 }
 
 /// <summary>Havuz kaydı bağı.</summary>
-public sealed record PoolRecordRef(int? Sn, string? ContractNo, string? Plate);
+public sealed record PoolRecordRef(int? Sn, string? ContractNo, string? Plate, string? Identity = null);
 
 /// <summary>Bir günlük satırı.</summary>
 public readonly record struct LogEntry(
     LogLevel Level, string Category, string Event,
-    string Message, string? Detail, PoolRecordRef? Record, DateTime At);
+    string Message, string? Detail, PoolRecordRef? Record, DateTime At)
+{
+    public DateTime Time => At;
+    public int? PoolSn => Record?.Sn;
+    public string? ContractNo => Record?.ContractNo;
+    public string? Plate => Record?.Plate;
+    public string? IdentityNo => Record?.Identity;
+
+    public string? BranchCode { get; init; }
+    public string? MachineName { get; init; }
+    public string? LicenseTitle { get; init; }
+    public string? WindowsUser { get; init; }
+    public string? AppVersion { get; init; }
+    public string? RunId { get; init; }
+
+    /// <summary>Satır, önce yazılamayıp tamponda bekledikten sonra yazıldı.</summary>
+    public bool FromBuffer { get; init; }
+
+    /// <summary>SEVIYE sütununa yazılan kod; pano bu kodları okur.</summary>
+    public static string LevelCode(LogLevel level) => level switch
+    {
+        LogLevel.Ayrinti => "AYRINTI",
+        LogLevel.Uyari => "UYARI",
+        LogLevel.Hata => "HATA",
+        _ => "BILGI",
+    };
+}
 
 /// <summary>Günlük teslim noktası.</summary>
 public interface ILogSink

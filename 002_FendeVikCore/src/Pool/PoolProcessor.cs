@@ -1,5 +1,4 @@
 using FendeVik.Core.Logging;
-using FendeVik.Core.Remote;
 
 namespace FendeVik.Core.Pool;
 

@@ -19,4 +19,7 @@ public interface IRemoteLoginBrowser
 }
 
 /// <summary>Giriş akışında hangi noktada olduğumuz.</summary>
-public enum LoginStep { Credentials, Code, LoggedIn, Unknown }
+public enum LoginStep { Credentials, Code, LoggedIn, Message, Unknown }
+
+/// <summary>Bir giriş denemesinden sonra ekrandaki adım ve sayfanın gösterdiği mesaj.</summary>
+public sealed record LoginAttempt(LoginStep Step, string? PageMessage);
