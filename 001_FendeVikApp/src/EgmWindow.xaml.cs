@@ -164,7 +164,7 @@ public partial class EgmWindow : Window
                 _log.Warn("OTURUM", "SAYFA_YUKLENEMEDI", $"Sayfa yüklenemedi: {PortalProfile.SafeUrl(core.Source)} ({args.WebErrorStatus})");
                 // Connection errors are shown only before login, so a failed load does not
                 // overwrite the background status.
-                if (_monitor.State != SessionState.Connected)
+                if (_monitor.State != SessionState.LoggedIn)
                 {
                     SetStatus("Portal açılamadı", $"Bağlantı hatası: {args.WebErrorStatus}. İnternet bağlantısını kontrol edip Yenile'ye basınız.", warning: true);
                 }
@@ -172,7 +172,7 @@ public partial class EgmWindow : Window
             }
 
             _log.Detail("OTURUM", "SAYFA_YUKLENDI", PortalProfile.SafeUrl(core.Source));
-            if (_monitor.State != SessionState.Connected)
+            if (_monitor.State != SessionState.LoggedIn)
             {
                 if (AccessGateway.IsSessionEnded(core.Source))
                 {
@@ -262,7 +262,7 @@ public partial class EgmWindow : Window
         var core = Browser.CoreWebView2;
         // A hidden connected window is never probed. From then on only keep-alive watches the
         // session, until the window is shown again.
-        if (core == null || (_monitor.State == SessionState.Connected && !IsVisible))
+        if (core == null || (_monitor.State == SessionState.LoggedIn && !IsVisible))
         {
             return null; // oturum açıkken gizli pencerede yoklama yapılmaz
         }
@@ -296,10 +296,10 @@ public partial class EgmWindow : Window
     {
         switch (to)
         {
-            case SessionState.Connected:
+            case SessionState.LoggedIn:
                 // The event name tells a first login apart from a login that follows a dropped
                 // session.
-                _log.Info("OTURUM", from == SessionState.Disconnected ? "YENIDEN_GIRIS_YAPILDI" : "GIRIS_ALGILANDI", reason);
+                _log.Info("OTURUM", from == SessionState.Dropped ? "YENIDEN_GIRIS_YAPILDI" : "GIRIS_ALGILANDI", reason);
                 SetStatus("Giriş yapıldı — arka planda çalışıyor", reason);
                 _probeTimer.Stop();
                 StartKeepAlive();
@@ -307,7 +307,7 @@ public partial class EgmWindow : Window
                 HiddenToTray?.Invoke();
                 break;
 
-            case SessionState.Disconnected:
+            case SessionState.Dropped:
                 _log.Warn("OTURUM", "OTURUM_DUSTU", reason);
                 StopKeepAlive();
                 SetStatus("Oturum düştü — lütfen KABİS'e yeniden giriş yapınız", reason, warning: true);
@@ -324,7 +324,7 @@ public partial class EgmWindow : Window
     // ------------------------------------------------------------ Keep-alive
     private void StartKeepAlive()
     {
-        // Stopping first ensures that only one keep-alive loop runs at a time, even if Connected
+        // Stopping first ensures that only one keep-alive loop runs at a time, even if LoggedIn
         // is raised twice.
         StopKeepAlive();
         _keepAliveCts = new CancellationTokenSource();
@@ -355,7 +355,7 @@ public partial class EgmWindow : Window
         var core = Browser.CoreWebView2;
         // While an operation holds EnterBusy, ticks pass without sending a request, so keep-alive
         // does not interfere with the page the operation is using.
-        if (core == null || _monitor.State != SessionState.Connected || IsBusy)
+        if (core == null || _monitor.State != SessionState.LoggedIn || IsBusy)
         {
             return;
         }
@@ -423,7 +423,7 @@ public partial class EgmWindow : Window
     private void HideButton_Click(object sender, RoutedEventArgs e)
     {
         // Once connected, the window only hides. Keep-alive keeps running.
-        if (_monitor.State == SessionState.Connected)
+        if (_monitor.State == SessionState.LoggedIn)
         {
             Hide();
             HiddenToTray?.Invoke();
@@ -439,7 +439,7 @@ public partial class EgmWindow : Window
         if (result == MessageBoxResult.Yes)
         {
             // The window is not hidden here. Hiding follows only if the monitor raises
-            // StateChanged with Connected.
+            // StateChanged with LoggedIn.
             _monitor.ConfirmLoginManually();
         }
     }

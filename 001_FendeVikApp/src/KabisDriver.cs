@@ -114,7 +114,7 @@ public sealed class KabisDriver : IKabisDriver
             var available = await GoAndFindAsync("/frm_arac_kirala.aspx", form.Plate, ct);
             if (available.Lost is not null) return available.Lost;
             if (!available.Row.Found || available.Row.Kirala is null)
-                return new KabisResult(KabisOutcome.Failed,
+                return new KabisResult(KabisOutcome.Rejected,
                     "Araç KABİS'teki boş araçlar listesinde yok (firmaya kayıtlı değil veya başka durumda).");
 
             var nav = await NavigateAsync(available.Row.Kirala, ct);
@@ -124,34 +124,34 @@ public sealed class KabisDriver : IKabisDriver
             // interpolated raw, which means it must already be normalized in the same way.
             if (!await WaitForAsync(
                     $"document.body.innerText.replace(/\\s/g,'').toLocaleUpperCase('tr-TR').includes('SEÇİLENPLAKA:{form.Plate}')", ct))
-                return new KabisResult(KabisOutcome.Failed, "Kiralama sayfasında araç seçilemedi.");
+                return new KabisResult(KabisOutcome.Rejected, "Kiralama sayfasında araç seçilemedi.");
 
             // Customer type: select radio → the portal enables that type's field set after
             // its own ajax/script runs.
-            await _pacer.PauseAsync(PaceStep.FieldFill, ct);
+            await _pacer.PauseAsync(PaceStep.Field, ct);
             await EvalAsync($"document.getElementById({Js(form.RadioId)}).click(); 'ok'");
             // Fields must not be empty. Its first field serves as the marker that the portal has
             // revealed the field set for the chosen customer type.
             var first = form.Fields.Keys.First();
             if (!await WaitForAsync(
                     $"(() => {{ const e = document.getElementsByName({Js(first)})[0]; return !!e && !!(e.offsetWidth || e.offsetHeight); }})()", ct))
-                return Gateway() ?? new KabisResult(KabisOutcome.Failed,
+                return Gateway() ?? new KabisResult(KabisOutcome.Rejected,
                     "Müşteri türü seçildikten sonra form alanları gelmedi.");
 
             foreach (var (name, value) in form.Fields)
             {
-                await _pacer.PauseAsync(PaceStep.FieldFill, ct);
+                await _pacer.PauseAsync(PaceStep.Field, ct);
                 var problem = await FillAsync(name, value);
-                if (problem is not null) return new KabisResult(KabisOutcome.Failed, problem);
+                if (problem is not null) return new KabisResult(KabisOutcome.Rejected, problem);
             }
 
             // Newlines are flattened so that the summary fits on one log line. The confirmation
             // dialog still shows the multi-line form.
             _log.Info("KABIS", "CIKIS_FORMU_DOLDURULDU", form.Summary("Kimlik").Replace('\n', ' '), record.Ref);
             if (!Confirm("KABİS'e ARAÇ ÇIKIŞI (kiralama) bildirilecek:", form.Summary("Kimlik"), record))
-                return new KabisResult(KabisOutcome.Aborted, "Operatör onaylamadı.");
+                return new KabisResult(KabisOutcome.Cancelled, "Operatör onaylamadı.");
 
-            await _pacer.PauseAsync(PaceStep.BeforeSubmit, ct);
+            await _pacer.PauseAsync(PaceStep.Submit, ct);
             var messages = await SubmitAsync(form.SubmitName, ct);
             var afterGateway = Gateway();
             if (afterGateway is not null) return afterGateway;
@@ -162,7 +162,7 @@ public sealed class KabisDriver : IKabisDriver
             // only annotate the result.
             return verify.Row.Found
                 ? new KabisResult(KabisOutcome.Success, Describe(messages, "Araç KABİS'te kiradaki araçlar listesinde."))
-                : new KabisResult(KabisOutcome.Failed,
+                : new KabisResult(KabisOutcome.Rejected,
                     Describe(messages, "KAYDET sonrası araç kiradaki araçlarda görünmüyor; bildirim yapılamadı."));
         }
         finally
@@ -179,13 +179,13 @@ public sealed class KabisDriver : IKabisDriver
             var rented = await FindInRentedListAsync(form.Plate, ct);
             if (rented.Lost is not null) return rented.Lost;
             if (!rented.Row.Found || rented.Row.Iade is null)
-                return new KabisResult(KabisOutcome.NoAction,
+                return new KabisResult(KabisOutcome.AlreadyDone,
                     "Araç KABİS'te kirada görünmüyor; dönüş daha önce yapılmış.");
 
             var nav = await NavigateAsync(rented.Row.Iade, ct);
             if (nav is not null) return nav;
             if (!await WaitForAsync("!!document.getElementsByName('btn_kaydet')[0]", ct))
-                return Gateway() ?? new KabisResult(KabisOutcome.Failed, "Dönüş sayfası açılamadı.");
+                return Gateway() ?? new KabisResult(KabisOutcome.Rejected, "Dönüş sayfası açılamadı.");
 
             // The customer gate: the rented customer's (masked) identity is read from the row
             // text, falling back to the page text. Anything other than the same customer
@@ -201,9 +201,9 @@ public sealed class KabisDriver : IKabisDriver
                     (RentedCustomer.Compare(rentedIdentity, record.Identity) == CustomerMatch.Different ? "başka müşteri" : "belirlenemedi"),
                     record.Ref);
                 return RentedCustomer.Compare(rentedIdentity, record.Identity) == CustomerMatch.Different
-                    ? new KabisResult(KabisOutcome.NoAction,
+                    ? new KabisResult(KabisOutcome.AlreadyDone,
                         $"Araç KABİS'te BAŞKA bir müşteriye ({rentedIdentity}) kirada; bu kiralamanın dönüşü daha önce yapılmış. Yeni kiralamaya dokunulmadı.")
-                    : new KabisResult(KabisOutcome.Failed,
+                    : new KabisResult(KabisOutcome.Rejected,
                         "Araç KABİS'te kirada ama kirada görünen müşteri bu kayıtla karşılaştırılamadı (kimlik okunamadı veya havuzda KIMLIK boş); yanlış kiralamayı kapatmamak için dönüş yapılmadı. Portaldan kontrol ediniz.");
             }
 
@@ -214,23 +214,23 @@ public sealed class KabisDriver : IKabisDriver
             // unnecessary edit of a correct field.
             if (observedPlate != form.Plate)
             {
-                await _pacer.PauseAsync(PaceStep.FieldFill, ct);
+                await _pacer.PauseAsync(PaceStep.Field, ct);
                 var problem = await FillAsync("txt_aracplaka", form.Plate);
-                if (problem is not null) return new KabisResult(KabisOutcome.Failed, problem);
+                if (problem is not null) return new KabisResult(KabisOutcome.Rejected, problem);
             }
             // A null ReturnKm leaves the kilometre field as the portal filled it.
             if (form.ReturnKm is not null)
             {
-                await _pacer.PauseAsync(PaceStep.FieldFill, ct);
+                await _pacer.PauseAsync(PaceStep.Field, ct);
                 var problem = await FillAsync("txt_donuskm", form.ReturnKm);
-                if (problem is not null) return new KabisResult(KabisOutcome.Failed, problem);
+                if (problem is not null) return new KabisResult(KabisOutcome.Rejected, problem);
             }
 
             _log.Info("KABIS", "DONUS_FORMU_DOLDURULDU", form.Summary().Replace('\n', ' '), record.Ref);
             if (!Confirm("KABİS'e ARAÇ DÖNÜŞÜ bildirilecek:", form.Summary(), record))
-                return new KabisResult(KabisOutcome.Aborted, "Operatör onaylamadı.");
+                return new KabisResult(KabisOutcome.Cancelled, "Operatör onaylamadı.");
 
-            await _pacer.PauseAsync(PaceStep.BeforeSubmit, ct);
+            await _pacer.PauseAsync(PaceStep.Submit, ct);
             var messages = await SubmitAsync("btn_kaydet", ct);
             var afterGateway = Gateway();
             if (afterGateway is not null) return afterGateway;
@@ -241,7 +241,7 @@ public sealed class KabisDriver : IKabisDriver
             // left the rented list.
             return !verify.Row.Found
                 ? new KabisResult(KabisOutcome.Success, Describe(messages, "Araç artık kiradaki araçlarda değil."))
-                : new KabisResult(KabisOutcome.Failed, Describe(messages, "KAYDET sonrası araç hâlâ kirada görünüyor; dönüş yapılamadı."));
+                : new KabisResult(KabisOutcome.Rejected, Describe(messages, "KAYDET sonrası araç hâlâ kirada görünüyor; dönüş yapılamadı."));
         }
         finally
         {
@@ -273,12 +273,12 @@ public sealed class KabisDriver : IKabisDriver
         return match switch
         {
             CustomerMatch.Same =>
-                new KabisResult(KabisOutcome.NoAction,
+                new KabisResult(KabisOutcome.AlreadyDone,
                     $"Araç KABİS'te zaten bu müşteriye ({rentedIdentity}) kirada; çıkış daha önce bildirilmiş."),
             CustomerMatch.Different =>
-                new KabisResult(KabisOutcome.Failed,
+                new KabisResult(KabisOutcome.Rejected,
                     $"Araç KABİS'te BAŞKA bir müşteriye ({rentedIdentity}) kirada. Önceki kiralamanın dönüşü KABİS'e yapılmamış; önce dönüşü yapınız (RentPro'dan veya portaldan)."),
-            _ => new KabisResult(KabisOutcome.Failed,
+            _ => new KabisResult(KabisOutcome.Rejected,
                 "Araç KABİS'te zaten kirada; kirada görünen müşteri okunamadı. Portaldan kontrol ediniz.")
         };
     }
@@ -306,7 +306,7 @@ public sealed class KabisDriver : IKabisDriver
         return fromPage.Length > 0
             ? new CsrtResult(fromPage, null)
             : new CsrtResult(null,
-                Gateway() ?? new KabisResult(KabisOutcome.Blocked, "Portal oturum anahtarı (csrt) bulunamadı."));
+                Gateway() ?? new KabisResult(KabisOutcome.SessionLost, "Portal oturum anahtarı (csrt) bulunamadı."));
     }
 
     private async Task<FindResult> GoAndFindAsync(string path, string plate, CancellationToken ct)
@@ -348,7 +348,7 @@ public sealed class KabisDriver : IKabisDriver
         // RunContinuationsAsynchronously keeps the awaiting code from running inline inside the
         // NavigationCompleted event handler.
         var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        await _pacer.PauseAsync(PaceStep.PageNavigation, ct);
+        await _pacer.PauseAsync(PaceStep.Navigate, ct);
         // The handler is attached before Navigate is called, so a navigation that completes very
         // quickly is not missed. TrySetResult ignores any later completions.
         void OnCompleted(object? s, CoreWebView2NavigationCompletedEventArgs e) => done.TrySetResult(e.IsSuccess);
@@ -362,11 +362,11 @@ public sealed class KabisDriver : IKabisDriver
             // timeout.
             ct.ThrowIfCancellationRequested();
             if (finished != done.Task)
-                return new KabisResult(KabisOutcome.Failed, $"Sayfa {NavigationTimeout.TotalSeconds:0} sn içinde yüklenmedi: {PortalProfile.SafeUrl(url)}");
+                return new KabisResult(KabisOutcome.Rejected, $"Sayfa {NavigationTimeout.TotalSeconds:0} sn içinde yüklenmedi: {PortalProfile.SafeUrl(url)}");
             // A failed navigation may still have landed on a login or session-end page. Gateway is
-            // checked first so that case is reported as Blocked.
+            // checked first so that case is reported as SessionLost.
             if (!await done.Task)
-                return Gateway() ?? new KabisResult(KabisOutcome.Failed, "Sayfa yüklenemedi (bağlantı hatası): " + PortalProfile.SafeUrl(url));
+                return Gateway() ?? new KabisResult(KabisOutcome.Rejected, "Sayfa yüklenemedi (bağlantı hatası): " + PortalProfile.SafeUrl(url));
             return Gateway();
         }
         finally { Core.NavigationCompleted -= OnCompleted; }
@@ -376,10 +376,10 @@ public sealed class KabisDriver : IKabisDriver
     {
         var url = Core.Source;
         if (!AccessGateway.IsLoginFlow(url) && !AccessGateway.IsSessionEnded(url)) return null;
-        // The session monitor is told about the page before Blocked is returned, so it can react
+        // The session monitor is told about the page before SessionLost is returned, so it can react
         // to the lost session.
         _window.Monitor.OnPage(new PageProbe(url, AccessGateway.IsLoginFlow(url), false));
-        return new KabisResult(KabisOutcome.Blocked, "KABİS oturumu düştü: " + PortalProfile.SafeUrl(url));
+        return new KabisResult(KabisOutcome.SessionLost, "KABİS oturumu düştü: " + PortalProfile.SafeUrl(url));
     }
 
     private async Task<bool> WaitForAsync(string condition, CancellationToken ct)
@@ -476,7 +476,7 @@ public sealed class KabisDriver : IKabisDriver
             // Captured dialogs take precedence over page messages. When both exist, the page
             // messages appear only in the audit log detail.
             var shown = fromCapture.Count > 0 ? fromCapture : messages;
-            _log.Log(LogLevel.Audit, "KABIS", "KAYDET_SONUCU",
+            _log.Log(LogLevel.Bilgi, "KABIS", "KAYDET_SONUCU",
                 shown.Count > 0 ? string.Join(" | ", shown) : "(portal mesaj göstermedi)",
                 "Adres: " + PortalProfile.SafeUrl(Core.Source)
                 + (fromCapture.Count > 0 && messages.Count > 0 ? "\nSayfa: " + string.Join(" | ", messages) : ""));
@@ -517,7 +517,7 @@ public sealed class KabisDriver : IKabisDriver
         {
             // When the session is not authenticated, no navigation is attempted. This avoids
             // driving the browser through login pages.
-            if (_window.Monitor.State != SessionState.Authenticated) return;
+            if (_window.Monitor.State != SessionState.LoggedIn) return;
             // CancellationToken.None is used because this runs from finally blocks, often after
             // the report's own token was cancelled.
             var csrt = await GetCsrtAsync(CancellationToken.None);

@@ -62,7 +62,7 @@ public partial class LicenseWindow : Window
                     DialogResult = true;
                 break;
 
-            case LicenseStatus.NoLicense:
+            case LicenseStatus.NotLicensed:
                 ShowPanel(RequestPanel);
                 EmailBox.Focus();
                 break;

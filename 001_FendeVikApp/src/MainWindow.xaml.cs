@@ -82,8 +82,8 @@ public partial class MainWindow : Window
     {
         (string text, string dot, string pill) = state switch
         {
-            SessionState.Connected => ("KABİS oturumu açık", "#22C55E", "#14532D"),
-            SessionState.Disconnected => ("Oturum düştü — giriş gerekiyor", "#F87171", "#7F1D1D"),
+            SessionState.LoggedIn => ("KABİS oturumu açık", "#22C55E", "#14532D"),
+            SessionState.Dropped => ("Oturum düştü — giriş gerekiyor", "#F87171", "#7F1D1D"),
             _ => ("KABİS girişi bekleniyor", "#FBBF24", "#78350F")
         };
         SessionText.Text = text;
@@ -91,10 +91,10 @@ public partial class MainWindow : Window
         SessionPill.Background = Brush(pill);
         // The login button is shown in both the waiting and the dropped-session states; only a
         // connected session hides it.
-        LoginButton.Visibility = state == SessionState.Connected ? Visibility.Collapsed : Visibility.Visible;
+        LoginButton.Visibility = state == SessionState.LoggedIn ? Visibility.Collapsed : Visibility.Visible;
 
         // Uzak masaüstü girişi: ayar açıkken ve oturum açık değilken görünür.
-        RemoteLoginButton.Visibility = state != SessionState.Connected && RemoteLoginEnabled
+        RemoteLoginButton.Visibility = state != SessionState.LoggedIn && RemoteLoginEnabled
             ? Visibility.Visible
             : Visibility.Collapsed;
     }

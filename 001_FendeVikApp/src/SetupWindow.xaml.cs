@@ -33,6 +33,37 @@ public partial class SetupWindow : Window
 
     private readonly ObservableCollection<RecipientRow> _recipients = new();
 
+    public SetupWindow(IFirmRepository firm, SettingsStore settings, IAppLogger log, bool firstRun)
+    {
+        _firm = firm;
+        _settings = settings;
+        _log = log;
+        _firstRun = firstRun;
+        InitializeComponent();
+
+        MaxRetryBox.Text = AppSettings.GetMaxRetry(settings).ToString(CultureInfo.InvariantCulture);
+        ConfirmBox.IsChecked = AppSettings.GetConfirmBeforeSubmit(settings);
+        LogRetentionBox.Text = AppSettings.GetLogRetentionDays(settings).ToString(CultureInfo.InvariantCulture);
+
+        foreach (var recipient in NotificationRecipientList.Load(settings))
+            _recipients.Add(RecipientRow.From(recipient));
+        RecipientGrid.ItemsSource = _recipients;
+
+        var policy = RemoteLoginSettings.GetRemoteLoginPolicy(settings);
+        RemoteDelayBox.Text = policy.NotifyAfterMinutes.ToString(CultureInfo.InvariantCulture);
+        RemoteLifetimeBox.Text = policy.LifetimeMinutes.ToString(CultureInfo.InvariantCulture);
+        RemoteSendsBox.Text = policy.Sends.ToString(CultureInfo.InvariantCulture);
+        RemoteLastUnlimitedBox.IsChecked = policy.LastUnlimited;
+        RemoteDailyBox.IsChecked = policy.DailyAt is not null;
+        RemoteDailyTimeBox.Text = (policy.DailyAt ?? new TimeOnly(9, 0)).ToString("HH:mm", CultureInfo.InvariantCulture);
+        UpdateRemoteSummary();
+
+        SubtitleText.Text = firstRun
+            ? "İlk kurulum: bu bilgisayarın çalışacağı şubeyi ve çalışma tercihlerini seçiniz."
+            : "Ayarlar: şube, çalışma tercihleri, bildirim alıcıları ve uzaktan giriş.";
+        Loaded += Window_Loaded;
+    }
+
     /// <summary>Bildirim alıcısı tablosunun bir satırı (XAML'de çalışma zamanı tipi).</summary>
     public sealed class RecipientRow : INotifyPropertyChanged
     {
@@ -109,8 +140,8 @@ public partial class SetupWindow : Window
 
         switch (resolution)
         {
-            case BranchResolution.SingleBranch:
-                // SingleBranch guarantees a non-null preselected branch, which the ! relies on.
+            case BranchResolution.AutoSelected:
+                // AutoSelected guarantees a non-null preselected branch, which the ! relies on.
                 // Storing it in _singleBranch makes Save use it directly and ignore the hidden
                 // combo.
                 _singleBranch = preselected!;
@@ -119,7 +150,7 @@ public partial class SetupWindow : Window
                 BranchCombo.Visibility = Visibility.Collapsed;
                 BranchHintText.Visibility = Visibility.Collapsed;
                 break;
-            case BranchResolution.NoBranches:
+            case BranchResolution.Empty:
                 _log.Error("KURULUM", "SUBE_YOK",
                     "Firma veritabanındaki 'firma' tablosunda şube yok.");
                 ErrorText.Text = "Firma veritabanındaki 'firma' tablosunda şube bulunamadı. " +
