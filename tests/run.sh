@@ -30,4 +30,12 @@ mariadb-admin --socket="$DATA/db.sock" -uroot ping >/dev/null || { cat "$DATA/db
 
 export FENDEVIK_TEST_DB="Server=127.0.0.1;Port=$PORT;User ID=root;Password=;SslMode=None"
 dotnet build FendeVik.sln -nologo -v q
-dotnet test FendeVik.sln --no-build -nologo -v q
+set +e
+dotnet test FendeVik.sln --no-build -nologo -v q | tee "$DATA/test.log"
+status=${PIPESTATUS[0]}
+set -e
+summary="$(grep -E '(Passed|Failed)!' "$DATA/test.log" | tail -1)"
+passed="$(sed -nE 's/.*Passed: +([0-9]+).*/\1/p' <<<"$summary")"
+failed="$(sed -nE 's/.*Failed: +([0-9]+).*/\1/p' <<<"$summary")"
+echo "${passed:-0} passed, ${failed:-0} failed"
+exit "$status"

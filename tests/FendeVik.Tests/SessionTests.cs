@@ -103,4 +103,24 @@ public sealed class SessionTests
         Assert.False(RemoteLoginPolicy.TryParseDailyAt("24", out _));
         Assert.False(RemoteLoginPolicy.TryParseDailyAt("-1", out _));
     }
+
+    [Fact]
+    public void Remote_options_load_with_or_without_an_smtp_section_and_refuse_a_bad_page_address()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "remote.local.json");
+        File.WriteAllText(path, """{ "pageUrl": "https://uzak.firma.test/giris?dil=tr" }""");
+        var bare = RemoteLoginOptions.Load(path);
+        Assert.Null(bare.Smtp);
+        Assert.Equal("https://uzak.firma.test/giris?dil=tr&t=a-b", bare.LinkFor("a-b"));
+
+        File.WriteAllText(path, """
+            // yorum
+            { "PageUrl": "https://uzak.firma.test/", "Smtp": { "Server": "posta", "UserName": "u", "Password": "p", "SenderEmail": "a@b.test" } }
+            """);
+        Assert.Equal("posta", RemoteLoginOptions.Load(path).Smtp!.Server);
+
+        File.WriteAllText(path, """{ "PageUrl": "uzak/giris" }""");
+        Assert.Throws<InvalidDataException>(() => RemoteLoginOptions.Load(path));
+        Assert.Throws<FileNotFoundException>(() => RemoteLoginOptions.Load(path + ".yok"));
+    }
 }
