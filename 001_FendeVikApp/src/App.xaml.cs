@@ -101,12 +101,12 @@ public partial class App : Application
         _main.HiddenToTray += ShowTrayHint;
         _egm.HiddenToTray += ShowTrayHint;
         _monitor.StateChanged += (_, to, _) => _main.SetSession(to);
+        StartRemoteLogin(server);
         _main.SetSession(_monitor.State);
         CreateTray();
         _egm.ShowAndActivate();
 
         await AttachLogSinkAsync();
-        StartRemoteLogin(server);
         _ = RunPoolAsync(_exit.Token);
         _ = RunLogRetentionAsync(_exit.Token);
     }
@@ -161,24 +161,22 @@ public partial class App : Application
     }
 
     // ------------------------------------------------------------ Bildirimler
-    private IReadOnlyList<INotificationChannel> Channels(Func<IReadOnlyList<NotificationRecipient>> recipients) =>
-        _remoteOptions?.Smtp is { } smtp ? [new EmailNotificationChannel(smtp, recipients)] : [];
-
-    private async Task<IReadOnlyList<NotificationResult>> NotifyAsync(NotificationMessage message, CancellationToken ct)
+    /// <summary>Mesajı her kanaldan verilen alıcılara gönderir; kanal yoksa (SMTP bölümü yok) boş liste.</summary>
+    private async Task<IReadOnlyList<NotificationResult>> SendAsync(
+        NotificationMessage message, Func<IReadOnlyList<NotificationRecipient>> recipients, CancellationToken ct)
     {
+        INotificationChannel[] channels = _remoteOptions?.Smtp is { } smtp ? [new EmailNotificationChannel(smtp, recipients)] : [];
         var results = new List<NotificationResult>();
-        foreach (var channel in Channels(() => NotificationRecipientList.Load(_settings)))
+        foreach (var channel in channels)
             results.Add(await channel.SendAsync(message, ct));
         return results;
     }
 
-    private async Task<IReadOnlyList<NotificationResult>> SendTestAsync(NotificationKind kind, NotificationRecipient recipient)
-    {
-        var results = new List<NotificationResult>();
-        foreach (var channel in Channels(() => [recipient]))
-            results.Add(await channel.SendAsync(NotificationTemplates.Test(kind, Company, BranchName)));
-        return results;
-    }
+    private Task<IReadOnlyList<NotificationResult>> NotifyAsync(NotificationMessage message, CancellationToken ct) =>
+        SendAsync(message, () => NotificationRecipientList.Load(_settings), ct);
+
+    private Task<IReadOnlyList<NotificationResult>> SendTestAsync(NotificationKind kind, NotificationRecipient recipient) =>
+        SendAsync(NotificationTemplates.Test(kind, Company, BranchName), () => [recipient], CancellationToken.None);
 
     // ------------------------------------------------------------ Havuz
     private async Task RunPoolAsync(CancellationToken ct)
@@ -253,7 +251,6 @@ public partial class App : Application
         _monitor!.StateChanged += (_, to, _) => _remote.OnSessionState(to);
         _remote.OnSessionState(_monitor.State);
         _main!.RemoteLoginEnabled = true;
-        _main.SetSession(_monitor.State);
         _main.RemoteLoginRequested += async () =>
         {
             try

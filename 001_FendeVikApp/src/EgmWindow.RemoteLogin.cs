@@ -51,21 +51,14 @@ public partial class EgmWindow : IRemoteLoginBrowser
     public async Task<LoginStep> CurrentStepAsync(CancellationToken ct)
     {
         if (_monitor.State == SessionState.LoggedIn) return LoginStep.LoggedIn;
-        var core = Browser.CoreWebView2;
-        if (core == null) return LoginStep.Unknown;
-        if (AccessGateway.IsSessionEnded(core.Source)) return LoginStep.Message;
-        try
-        {
-            var json = JsonSerializer.Deserialize<string>(await core.ExecuteScriptAsync(ProbeScript));
-            if (json == null) return LoginStep.Unknown;
-            using var doc = JsonDocument.Parse(json);
-            if (doc.RootElement.GetProperty("otp").GetBoolean()) return LoginStep.Code;
-            if (doc.RootElement.GetProperty("pw").GetBoolean()) return LoginStep.Credentials;
-        }
-        catch (Exception ex) when (ex is JsonException or InvalidOperationException or KeyNotFoundException)
-        {
-        }
-        return LoginStep.Unknown;
+        if (Browser.CoreWebView2 is { } core && AccessGateway.IsSessionEnded(core.Source)) return LoginStep.Message;
+        // The probe also tells the monitor about the page, so a completed login shows as LoggedIn.
+        var probe = await ProbeAsync();
+        return _monitor.State == SessionState.LoggedIn ? LoginStep.LoggedIn
+            : probe is null ? LoginStep.Unknown
+            : probe.HasOtpField ? LoginStep.Code
+            : probe.HasPasswordField ? LoginStep.Credentials
+            : LoginStep.Unknown;
     }
 
     public Task<LoginAttempt> SubmitCredentialsAsync(RemoteCredentials credentials, CancellationToken ct) =>
@@ -78,7 +71,11 @@ public partial class EgmWindow : IRemoteLoginBrowser
     {
         var core = Browser.CoreWebView2;
         if (core == null) return;
-        await NavigateAndWaitAsync(() => core.Navigate(_portal.StartUri.ToString()), ct);
+        await NavigateAndWaitAsync(() =>
+        {
+            core.Navigate(_portal.StartUri.ToString());
+            return Task.CompletedTask;
+        }, ct);
     }
 
     private async Task<LoginAttempt> FillAndSubmitAsync(string[][] fields, CancellationToken ct)
@@ -91,10 +88,9 @@ public partial class EgmWindow : IRemoteLoginBrowser
                 FillLoginScript.Replace("__FIELDS__", JsonSerializer.Serialize(fields)))), ct);
         if (result != "ok")
             return new LoginAttempt(await CurrentStepAsync(ct), "Giriş formu doldurulamadı (" + result + ").");
-        // The probe tells the monitor about the new page, so a completed login shows as LoggedIn.
-        await ProbeAsync();
+        var step = await CurrentStepAsync(ct);
         var message = JsonSerializer.Deserialize<string>(await core.ExecuteScriptAsync(PageMessageScript));
-        return new LoginAttempt(await CurrentStepAsync(ct), string.IsNullOrEmpty(message) ? null : message);
+        return new LoginAttempt(step, string.IsNullOrEmpty(message) ? null : message);
     }
 
     /// <summary>Bir eylemi çalıştırır ve sayfa yüklenene kadar (en çok 30 sn) bekler; biraz da oturmasını bekler.</summary>
@@ -116,7 +112,4 @@ public partial class EgmWindow : IRemoteLoginBrowser
             core.NavigationCompleted -= OnCompleted;
         }
     }
-
-    private Task NavigateAndWaitAsync(Action action, CancellationToken ct) =>
-        NavigateAndWaitAsync(() => { action(); return Task.CompletedTask; }, ct);
 }

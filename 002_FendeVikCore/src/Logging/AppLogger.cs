@@ -71,14 +71,14 @@ public sealed class AppLogger : IAppLogger, IDisposable
         }
     }
 
-    /// <summary>Kuyruktakileri yazar; başarısız parça kuyrukta kalır. Hepsi yazıldıysa true.</summary>
-    private async Task<bool> FlushAsync()
+    /// <summary>Kuyruktakileri yazar; başarısız parça kuyrukta kalır.</summary>
+    private async Task FlushAsync()
     {
         while (_sink is { } sink)
         {
             List<LogEntry> batch;
             lock (_queue) batch = _queue.Take(BatchSize).ToList();
-            if (batch.Count == 0) return true;
+            if (batch.Count == 0) return;
             try
             {
                 await sink.WriteAsync(batch).ConfigureAwait(false);
@@ -92,10 +92,9 @@ public sealed class AppLogger : IAppLogger, IDisposable
                         _queue[i] = _queue[i] with { FromBuffer = true };
                 }
                 _retryAt = DateTime.UtcNow + RetryDelay;
-                return false;
+                return;
             }
         }
-        return false;
     }
 
     /// <summary>Döngüyü durdurur ve kalanları bir kez daha yazmayı dener.</summary>
