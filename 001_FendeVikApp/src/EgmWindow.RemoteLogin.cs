@@ -61,8 +61,14 @@ public partial class EgmWindow : IRemoteLoginBrowser
             : LoginStep.Unknown;
     }
 
-    public Task<LoginAttempt> SubmitCredentialsAsync(RemoteCredentials credentials, CancellationToken ct) =>
-        FillAndSubmitAsync([["user", credentials.UserName], ["password", credentials.Password]], ct);
+    public async Task<LoginAttempt> SubmitCredentialsAsync(RemoteCredentials credentials, CancellationToken ct)
+    {
+        // Credentials can come long after the link went out, when the portal shows another page
+        // (often the gateway's session-ended page); the login form is loaded again first.
+        if (await CurrentStepAsync(ct) != LoginStep.Credentials)
+            await RestartAsync(ct);
+        return await FillAndSubmitAsync([["user", credentials.UserName], ["password", credentials.Password]], ct);
+    }
 
     public Task<LoginAttempt> SubmitCodeAsync(string code, CancellationToken ct) =>
         FillAndSubmitAsync([["otp", code]], ct);

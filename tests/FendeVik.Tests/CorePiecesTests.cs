@@ -107,6 +107,23 @@ public sealed class EmailChannelTests : IDisposable
     }
 
     [Fact]
+    public async Task A_refused_address_is_skipped_and_the_others_still_get_the_mail()
+    {
+        _smtp.Refused.Add("yok@firma.test");
+        var channel = new EmailNotificationChannel(_smtp.Options(), () => [
+            new("yok@firma.test", null, true, true),
+            new("ali@firma.test", null, true, true),
+        ]);
+
+        var result = await channel.SendAsync(NotificationTemplates.Test(NotificationKind.SessionDropped, "Örnek Oto", "MERKEZ"));
+
+        Assert.True(result.Success);
+        Assert.Equal(1, result.Sent);
+        Assert.Contains("yok@firma.test", result.Error);
+        Assert.Equal("ali@firma.test", Assert.Single(_smtp.Messages).To.Mailboxes.Single().Address);
+    }
+
+    [Fact]
     public async Task No_recipient_fails_without_error_and_a_failed_send_carries_its_message()
     {
         var test = NotificationTemplates.Test(NotificationKind.SessionDropped, "Örnek Oto", "MERKEZ");

@@ -8,6 +8,7 @@ using MimeKit;
 using SmtpServer;
 using SmtpServer.Authentication;
 using SmtpServer.ComponentModel;
+using SmtpServer.Mail;
 using SmtpServer.Protocol;
 using SmtpServer.Storage;
 
@@ -60,6 +61,7 @@ public sealed class TestSmtpServer : IDisposable
         var services = new ServiceProvider();
         services.Add(new Store(Messages));
         services.Add(new Authenticator());
+        services.Add(new Filter(Refused));
         var server = new SmtpServer.SmtpServer(options, services);
         _ = server.StartAsync(_stop.Token);
         for (var i = 0; i < 50; i++)
@@ -71,6 +73,8 @@ public sealed class TestSmtpServer : IDisposable
 
     public int Port { get; }
     public List<MimeMessage> Messages { get; } = [];
+    /// <summary>Recipient addresses that the server refuses at RCPT TO.</summary>
+    public HashSet<string> Refused { get; } = [];
 
     public SmtpOptions Options() => new()
     {
@@ -89,6 +93,12 @@ public sealed class TestSmtpServer : IDisposable
             lock (messages) messages.Add(MimeMessage.Load(stream));
             return Task.FromResult(SmtpResponse.Ok);
         }
+    }
+
+    private sealed class Filter(HashSet<string> refused) : MailboxFilter
+    {
+        public override Task<bool> CanDeliverToAsync(ISessionContext context, IMailbox to, IMailbox from, CancellationToken ct) =>
+            Task.FromResult(!refused.Contains(to.AsAddress()));
     }
 
     private sealed class Authenticator : UserAuthenticator

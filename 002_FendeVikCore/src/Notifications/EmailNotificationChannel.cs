@@ -27,6 +27,7 @@ public sealed class EmailNotificationChannel : INotificationChannel
             return new NotificationResult(Name, false, null, 0);
 
         var sent = 0;
+        string? refused = null;
         try
         {
             using SmtpClient client = new();
@@ -41,11 +42,19 @@ public sealed class EmailNotificationChannel : INotificationChannel
                 mail.To.Add(new MailboxAddress(recipient.Name ?? string.Empty, recipient.Value));
                 mail.Subject = message.Subject;
                 mail.Body = new TextPart("plain") { Text = message.ShortText };
-                await client.SendAsync(mail, ct).ConfigureAwait(false);
-                sent++;
+                try
+                {
+                    await client.SendAsync(mail, ct).ConfigureAwait(false);
+                    sent++;
+                }
+                catch (SmtpCommandException ex) when (ex.ErrorCode == SmtpErrorCode.RecipientNotAccepted)
+                {
+                    var error = recipient.Value + ": " + ex.Message;
+                    refused = refused == null ? error : refused + "; " + error;
+                }
             }
             await client.DisconnectAsync(quit: true, ct).ConfigureAwait(false);
-            return new NotificationResult(Name, true, null, sent);
+            return new NotificationResult(Name, sent > 0, refused, sent);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
