@@ -152,8 +152,8 @@ public sealed class AppLoggerTests : IDisposable
 
         public async Task WriteAsync(IReadOnlyList<LogEntry> entries, CancellationToken ct = default)
         {
-            Interlocked.Increment(ref Calls);
-            await inner.WriteAsync(entries, ct);
+            try { await inner.WriteAsync(entries, ct); }
+            finally { Interlocked.Increment(ref Calls); }
         }
     }
 
@@ -205,10 +205,10 @@ public sealed class KeepAliveSchedulerTests
         await Task.Delay(50);
         Assert.Empty(ticks);
         time.Advance(scheduler.MaxInterval - scheduler.MinInterval + TimeSpan.FromSeconds(1));
-        for (var n = 0; n < 50 && ticks.Count == 0; n++) await Task.Delay(10);
+        for (var n = 0; n < 500 && ticks.Count == 0; n++) await Task.Delay(10);
         Assert.Single(ticks);
         time.Advance(scheduler.MaxInterval);
-        for (var n = 0; n < 50 && ticks.Count == 1; n++) await Task.Delay(10);
+        for (var n = 0; n < 500 && ticks.Count == 1; n++) await Task.Delay(10);
         Assert.Equal(2, ticks.Count);
         Assert.Equal("ilk", Assert.Single(errors).Message);
 

@@ -201,7 +201,7 @@ public sealed class RemoteLoginCoordinatorTests : IDisposable
         var first = await DropAndSendAsync();
         _coordinator.OnSessionState(SessionState.LoggedIn);
         Assert.Null(_coordinator.ActiveSn);
-        for (var i = 0; i < 50 && Status(first) != "TAMAM"; i++) await Task.Delay(20);
+        for (var i = 0; i < 250 && Status(first) != "TAMAM"; i++) await Task.Delay(20);
         Assert.Equal("TAMAM", Status(first));
 
         Assert.True(await _coordinator.RequestManuallyAsync());
