@@ -366,7 +366,7 @@ public partial class SetupWindow : Window
 
         // The button stays disabled for the whole run, so a second click cannot start an
         // overlapping set of sends. The finally block re-enables it even if TestSender throws. In
-        // that case the exception escapes this async void handler, and nothing is logged or shown.
+        // that case the error is logged and shown as a line of the result.
         TestRecipientButton.IsEnabled = false;
         var lines = new List<string>();
         try
@@ -387,6 +387,11 @@ public partial class SetupWindow : Window
                                   ? r.Channel + " gönderildi"
                                   : r.Channel + " HATA — " + r.Error)));
             }
+        }
+        catch (Exception ex)
+        {
+            _log.Error("KURULUM", "BILDIRIM_DENEMESI_HATASI", "Deneme bildirimi gönderilemedi", ex);
+            lines.Add("HATA — " + ex.Message);
         }
         finally
         {

@@ -70,7 +70,7 @@ public sealed class MySqlRemoteLoginRepository : IRemoteLoginStore
         await using (var cancel = new MySqlCommand(cancelSql, connection, transaction))
         {
             cancel.Parameters.AddWithValue("@lisans", request.LicenseNo);
-            cancel.Parameters.AddWithValue("@bilgisayar", request.Computer);
+            cancel.Parameters.AddWithValue("@bilgisayar", Truncate(request.Computer, 100));
             await cancel.ExecuteNonQueryAsync(ct);
         }
 

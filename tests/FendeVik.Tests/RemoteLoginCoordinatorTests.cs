@@ -178,6 +178,23 @@ public sealed class RemoteLoginCoordinatorTests : IDisposable
     }
 
     [Fact]
+    public async Task A_store_failure_on_an_automatic_send_gives_the_slot_back_and_is_retried()
+    {
+        _coordinator.OnSessionState(SessionState.Dropped);
+        _time.Advance(RemoteLoginCoordinator.StartupDelay);
+        _db.Execute("RENAME TABLE kabis_uzak_giris TO kabis_uzak_giris_yok");
+        await _coordinator.TickAsync(SessionState.Dropped);
+        _db.Execute("RENAME TABLE kabis_uzak_giris_yok TO kabis_uzak_giris");
+        Assert.Null(_coordinator.ActiveSn);
+        Assert.Equal(0, _coordinator.SendCount);
+
+        _time.Advance(RemoteLoginPolicy.RetryAfterFailure);
+        await _coordinator.TickAsync(SessionState.Dropped);
+        Assert.NotNull(_coordinator.ActiveSn);
+        Assert.Equal(1, _coordinator.SendCount);
+    }
+
+    [Fact]
     public async Task The_daily_reminder_replaces_an_idle_link()
     {
         _policy = new RemoteLoginPolicy(0, 10, 3, true, new TimeOnly(9, 0));

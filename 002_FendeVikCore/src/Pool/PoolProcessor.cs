@@ -59,13 +59,14 @@ public sealed class PoolProcessor(
 
         // Kayıt kilitlendi — ekran "Devam eden" satırını verir; finally null ile söndürür.
         Busy?.Invoke(rec);
+        KabisResult? result = null;
         try
         {
             log.Info("HAVUZ", rec.IsReturn ? "DONUS_ALINDI" : "CIKIS_ALINDI",
                 $"Havuzdan alındı: {rec.OperationName}, plaka {rec.Plate}, " +
                 $"kontrat {rec.ContractNo}, deneme {rec.Attempts}", rec.Ref);
 
-            KabisResult result = rec.IsReturn
+            result = rec.IsReturn
                 ? await ReturnAsync(rec, ct)
                 : await RentalAsync(rec, ct);
 
@@ -81,12 +82,13 @@ public sealed class PoolProcessor(
             // note on the record.
             throw;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (result is null)
         {
             // Beklenmeyen hata: KABİS reddi gibi işlenir (deneme sayılır).
             log.Error("KABIS", "BEKLENMEYEN_HATA", rec.OperationName + " bildiriminde beklenmeyen hata", ex, rec.Ref);
-            // Any other exception goes through the same Rejected path, so it raises Attempts and
-            // can put the record on hold.
+            // Any other exception before a result goes through the same Rejected path, so it
+            // raises Attempts and can put the record on hold. A failure writing a result is not
+            // an attempt: it reaches the caller and the lease leaves the record unchanged.
             await ApplyAsync(lease, new KabisResult(KabisOutcome.Rejected, "Beklenmeyen hata: " + ex.Message));
             return true;
         }

@@ -177,18 +177,25 @@ public sealed class RemoteLoginCoordinator
     {
         var p = _policy();
         // The slot is taken before awaiting so the message text and the lifetime use this send's
-        // number. It is given back below if nothing was delivered.
+        // number. It is given back below if nothing was delivered, also when StartAsync throws.
         _sends++;
         _lastAutoRequest = _time.GetUtcNow();
-        var sent = await StartAsync($"{reason}, gönderim {_sends}/{p.Sends}", _sends, p, ct);
-        _lastSendFailed = !sent;
-        if (!sent)
+        var sent = false;
+        try
         {
-            _sends--;
+            sent = await StartAsync($"{reason}, gönderim {_sends}/{p.Sends}", _sends, p, ct);
         }
-        else
+        finally
         {
-            _startupPending = false;
+            _lastSendFailed = !sent;
+            if (!sent)
+            {
+                _sends--;
+            }
+            else
+            {
+                _startupPending = false;
+            }
         }
     }
 
